@@ -143,7 +143,7 @@ namespace ObtaNex
             ink.PreviewMouseLeftButtonDown+=Down; ink.PreviewMouseMove+=Move; ink.PreviewMouseLeftButtonUp+=Up;
             ink.LostMouseCapture+=delegate{CancelDrag();};
             MakeToolbar();
-            tray=new WinForms.NotifyIcon{Icon=DrawingIcon.ExtractAssociatedIcon(System.IO.Path.Combine(Program.Root,"EvriTro.exe")),Text="ObtaNex Tableau",Visible=true};
+            tray=new WinForms.NotifyIcon{Icon=DrawingIcon.ExtractAssociatedIcon(System.IO.Path.Combine(Program.Root,"ValledexTableau.exe")),Text="ObtaNex Tableau",Visible=true};
             var menu=new WinForms.ContextMenuStrip();
             menu.Items.Add("Tableau",null,delegate{board.Dispatcher.Invoke((Action)board.ReturnToBoard);});
             menu.Items.Add("Stylet",null,delegate{toolbar.Dispatcher.Invoke((Action)delegate{toolbar.Show(); if(launcher!=null)launcher.Hide();});});
