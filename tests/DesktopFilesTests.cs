@@ -28,6 +28,6 @@ public class DesktopFilesTests
         Assert.Equal(new[] { "arrow", "circle" }, figures.Where(f => !f.IsSolid).Select(f => f.Key));
         Assert.Equal(new[] { "cube", "sphere" }, figures.Where(f => f.IsSolid).Select(f => f.Key));
         loaded.AddRange(figures.Select(f => "figure-" + f.Key));
-        Assert.Empty(loaded.Where(icon => !File.Exists(Path.Combine(icons, icon + ".png"))));
+        Assert.DoesNotContain(loaded, icon => !File.Exists(Path.Combine(icons, icon + ".png")));
     }
 }
