@@ -190,7 +190,7 @@ namespace ObtaNex
 
         static ControlTemplate CreateToolTemplate()
         {
-            var border=new FrameworkElementFactory(typeof(Border));
+            var border=new FrameworkElementFactory(typeof(Border),"Chrome");
             border.SetValue(Border.CornerRadiusProperty,new CornerRadius(6));
             border.SetValue(Border.BackgroundProperty,new TemplateBindingExtension(Control.BackgroundProperty));
             border.SetValue(Border.BorderBrushProperty,new TemplateBindingExtension(Control.BorderBrushProperty));
@@ -201,7 +201,7 @@ namespace ObtaNex
             border.AppendChild(content);
             var template=new ControlTemplate(typeof(Button)){VisualTree=border};
             var hover=new Trigger{Property=UIElement.IsMouseOverProperty,Value=true};
-            hover.Setters.Add(new Setter(Control.BackgroundProperty,PaletteActive));
+            hover.Setters.Add(new Setter(Border.BackgroundProperty,PaletteActive,"Chrome"));
             template.Triggers.Add(hover);
             return template;
         }
