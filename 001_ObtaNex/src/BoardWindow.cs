@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Interop;
-using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 namespace ObtaNex { public static class Program { public static string Root = AppDomain.CurrentDomain.BaseDirectory;
@@ -24,7 +23,7 @@ public class BoardWindow:Window{WebView2 web;Desktop desktop;string profile;bool
 /// The host name maps to the local "contenu" folder. Navigation is limited to that origin and to
 /// blob: URLs, so links cannot leave the bundled pages.
 /// </summary>
-async void Initialize(object sender,RoutedEventArgs e){try{var env=await CoreWebView2Environment.CreateAsync(null,profile,null);await web.EnsureCoreWebView2Async(env);web.CoreWebView2.SetVirtualHostNameToFolderMapping("tableau.obtanex.test",Path.Combine(Program.Root,"contenu"),CoreWebView2HostResourceAccessKind.DenyCors);web.CoreWebView2.Settings.AreDefaultContextMenusEnabled=false;web.CoreWebView2.Settings.IsStatusBarEnabled=false;await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("Object.defineProperty(window,'__VALLEDEX_DESKTOP__',{value:true});");web.CoreWebView2.WebMessageReceived+=Message;web.CoreWebView2.NavigationStarting+=delegate(object s,CoreWebView2NavigationStartingEventArgs n){if(!n.Uri.StartsWith("https://tableau.obtanex.test/",StringComparison.OrdinalIgnoreCase)&&!n.Uri.StartsWith("blob:"))n.Cancel=true;};web.Source=new Uri("https://tableau.obtanex.test/tableau/index.html");}catch(Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException){MessageBox.Show("Microsoft Edge WebView2 est nécessaire. Il est disponible sur le site officiel Microsoft.","ObtaNex");Close();}catch(Exception err){MessageBox.Show(err.Message,"Ouverture du tableau");Close();}}
+async void Initialize(object sender,RoutedEventArgs e){try{var env=await CoreWebView2Environment.CreateAsync(null,profile,null);await web.EnsureCoreWebView2Async(env);web.CoreWebView2.SetVirtualHostNameToFolderMapping("tableau.obtanex.test",Path.Combine(Program.Root,"contenu"),CoreWebView2HostResourceAccessKind.DenyCors);web.CoreWebView2.Settings.AreDefaultContextMenusEnabled=false;web.CoreWebView2.Settings.IsStatusBarEnabled=false;await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("Object.defineProperty(window,'__VALLEDEX_DESKTOP__',{value:true});");web.CoreWebView2.WebMessageReceived+=Message;web.CoreWebView2.NavigationStarting+=delegate(object s,CoreWebView2NavigationStartingEventArgs n){if(!n.Uri.StartsWith("https://tableau.obtanex.test/",StringComparison.OrdinalIgnoreCase)&&!n.Uri.StartsWith("blob:"))n.Cancel=true;};web.Source=new Uri("https://tableau.obtanex.test/tableau/index.html");}catch(WebView2RuntimeNotFoundException){MessageBox.Show("Microsoft Edge WebView2 est nécessaire. Il est disponible sur le site officiel Microsoft.","ObtaNex");Close();}catch(Exception err){MessageBox.Show(err.Message,"Ouverture du tableau");Close();}}
 /// <summary>
 /// Messages from any other origin are dropped before parsing. An unknown or missing action does
 /// nothing.

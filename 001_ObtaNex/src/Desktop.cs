@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Automation;
@@ -13,16 +12,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Interop;
-using System.Windows.Threading;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Text.RegularExpressions;
-using System.Security.AccessControl;
 using DrawingIcon = System.Drawing.Icon;
-using DrawingPoint = System.Drawing.Point;
 using WinForms = System.Windows.Forms;
 
 namespace ObtaNex
@@ -145,11 +139,11 @@ namespace ObtaNex
             MakeToolbar();
             tray=new WinForms.NotifyIcon{Icon=DrawingIcon.ExtractAssociatedIcon(System.IO.Path.Combine(Program.Root,"ValledexTableau.exe")),Text="ObtaNex Tableau",Visible=true};
             var menu=new WinForms.ContextMenuStrip();
-            menu.Items.Add("Tableau",null,delegate{board.Dispatcher.Invoke((Action)board.ReturnToBoard);});
-            menu.Items.Add("Stylet",null,delegate{toolbar.Dispatcher.Invoke((Action)delegate{toolbar.Show(); if(launcher!=null)launcher.Hide();});});
-            menu.Items.Add("Quitter",null,delegate{board.Dispatcher.Invoke((Action)board.Close);});
+            menu.Items.Add("Tableau",null,delegate{board.Dispatcher.Invoke(board.ReturnToBoard);});
+            menu.Items.Add("Stylet",null,delegate{toolbar.Dispatcher.Invoke(delegate{toolbar.Show(); if(launcher!=null)launcher.Hide();});});
+            menu.Items.Add("Quitter",null,delegate{board.Dispatcher.Invoke(board.Close);});
             tray.ContextMenuStrip=menu;
-            tray.DoubleClick+=delegate{board.Dispatcher.Invoke((Action)board.ReturnToBoard);};
+            tray.DoubleClick+=delegate{board.Dispatcher.Invoke(board.ReturnToBoard);};
             // The initial empty scene becomes history entry 0.
             Snapshot();
         }
@@ -284,7 +278,7 @@ namespace ObtaNex
         static void PaintToolButton(Button button,bool selected)
         {
             button.Background=selected?Brushes.White:Brushes.Transparent;
-            button.BorderBrush=selected?new SolidColorBrush(Color.FromRgb(168,158,227)):(Brush)Brushes.Transparent;
+            button.BorderBrush=selected?new SolidColorBrush(Color.FromRgb(168,158,227)):Brushes.Transparent;
             ((Image)button.Content).Source=ToolSource((string)button.Tag+(selected?"-actif":""));
         }
 
