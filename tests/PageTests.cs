@@ -5,7 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -55,20 +58,43 @@ if (!sessionStorage.getItem('reloaded')) {
     public void PageSpeaksTheBoardsMessages()
     {
         string page = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "contenu", "tableau", "index.html"));
-        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        Directory.CreateDirectory(folder);
-        string file = Path.Combine(folder, "index.html");
-        File.WriteAllText(file, page.Replace("<head>", "<head>" + Host).Replace("</body>", Board + "</body>"));
+        byte[] body = Encoding.UTF8.GetBytes(page.Replace("<head>", "<head>" + Host).Replace("</body>", Board + "</body>"));
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         var start = new ProcessStartInfo("chromium", "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking"
-            + " --disable-component-update --disable-sync --virtual-time-budget=5000 --user-data-dir=" + Path.Combine(folder, "profile")
-            + " --dump-dom file://" + file) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            + " --disable-component-update --disable-sync --virtual-time-budget=5000 --user-data-dir="
+            + Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())
+            + " --dump-dom http://localhost:" + port + "/index.html") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         string dom;
-        using (Process chromium = Process.Start(start))
+        // Served over http, as the board serves it from a host name: Chromium may lose a file:// page's
+        // storage across a reload.
+        using (var server = new HttpListener())
         {
-            chromium.ErrorDataReceived += delegate { };
-            chromium.BeginErrorReadLine();
-            dom = chromium.StandardOutput.ReadToEnd();
-            chromium.WaitForExit();
+            server.Prefixes.Add("http://localhost:" + port + "/");
+            server.Start();
+            new Thread(delegate ()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = server.GetContext();
+                        context.Response.ContentType = "text/html; charset=utf-8";
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            using (Process chromium = Process.Start(start))
+            {
+                chromium.ErrorDataReceived += delegate { };
+                chromium.BeginErrorReadLine();
+                dom = chromium.StandardOutput.ReadToEnd();
+                chromium.WaitForExit();
+            }
         }
         Match found = Regex.Match(dom, "<pre id=\"seen\">(.*?)</pre>");
         Assert.True(found.Success, dom);
